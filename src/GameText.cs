@@ -1,5 +1,4 @@
 using System;
-using Localization = global::Localization;
 
 namespace AlteVex
 {
