@@ -38,7 +38,7 @@ internal static class Program
             {
                 Play(plugin, words, line);
             }
-            catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException or InvalidCastException)
+            catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException)
             {
                 Console.WriteLine($"Cannot read \"{line}\": {ex.Message}");
             }
