@@ -54,11 +54,10 @@ internal static class Program
             case "world":
                 ZNet.instance.m_worldName = words[1];
                 ZNet.instance.m_worldDay = int.Parse(words[2], CultureInfo.InvariantCulture);
-                if (words.Length > 3)
-                {
-                    ZNet.instance.m_savedEvent = new RandomEvent { m_name = words[3], m_startMessage = words[4] };
-                    ZNet.instance.m_savedEventPosition = Position(words, 5);
-                }
+                ZNet.instance.m_savedEvent = words.Length > 3
+                    ? new RandomEvent { m_name = words[3], m_startMessage = words[4] }
+                    : null;
+                ZNet.instance.m_savedEventPosition = words.Length > 3 ? Position(words, 5) : Vector3.zero;
                 ZNet.instance.ServerLoadWorld();
                 ZNet.instance.OnGenerationFinished();
                 break;
@@ -100,11 +99,11 @@ internal static class Program
                 break;
             case "alert":
                 ZDO alerted = Spawned[words[1]];
-                alerted.Set(ZDOVars.s_alert, words[2] != "off");
                 if (words[2] != "off")
                 {
                     alerted.SetOwner(Peer(words[2]).m_uid);
                 }
+                alerted.Set(ZDOVars.s_alert, words[2] != "off");
                 break;
             case "hit":
                 Spawned[words[2]].Set(ZDOVars.s_attackers + words[1], true);

@@ -234,9 +234,9 @@ public sealed class ZDO
         _owner = uid;
     }
 
-    public bool GetBool(string name, bool defaultValue = false)
+    public bool GetBool(string name)
     {
-        return _bools.TryGetValue(name, out bool value) ? value : defaultValue;
+        return _bools.TryGetValue(name, out bool value) && value;
     }
 
     public void Set(string name, bool value)
