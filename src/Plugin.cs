@@ -25,7 +25,6 @@ namespace AlteVex
             // does not take the others with it.
             foreach (Type type in typeof(Plugin).Assembly.GetTypes())
             {
-                // Patched class by class instead of with PatchAll, so one failure stays local.
                 if (type.GetCustomAttributes(typeof(HarmonyPatch), false).Length == 0)
                 {
                     continue;
