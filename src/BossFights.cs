@@ -9,7 +9,7 @@ namespace AlteVex
     {
         /// <summary>
         /// Start is realtime seconds since startup, so Duration counts real time even while the
-        /// game is paused or lagging. Start 100.4 with now 162.9 gives 63.
+        /// game is paused or lagging. Start 100.4 with now 163.0 gives 63.
         /// </summary>
         internal sealed class Fight
         {
